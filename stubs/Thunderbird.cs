@@ -20,7 +20,7 @@ internal static class Thunderbird
         }
         else if (args.Length == 2 && args[0] == "-CreateProfile")
         {
-            string path = "Profiles/" + Path.GetRandomFileName() + args[1];
+            string path = "Profiles/" + Path.GetRandomFileName().Remove(9) + args[1];
             Directory.CreateDirectory(Path.Combine(Root, path));
             File.WriteAllText(Path.Combine(Root, "profiles.ini"), "[Profile0]\nName=" + args[1] + "\nIsRelative=1\nPath=" + path + "\nDefault=1\n");
         }
