@@ -77,11 +77,10 @@ namespace EvlaRio.ThunderbirdSetup
         /// <summary>The default profile's folder; Thunderbird creates one when there is none.</summary>
         public static async Task<string> ProfileAsync(string exe, IProgress<string> progress, CancellationToken ct)
         {
-            if (DefaultProfile() == null)
-            {
-                progress.Report("Thunderbird-Profil wird angelegt …");
-                await RunAsync(new ProcessStartInfo(exe, "-CreateProfile default") { UseShellExecute = false });
-            }
+            string profile = DefaultProfile();
+            if (profile != null) return profile;
+            progress.Report("Thunderbird-Profil wird angelegt …");
+            await RunAsync(new ProcessStartInfo(exe, "-CreateProfile default") { UseShellExecute = false });
             return DefaultProfile() ?? throw new InvalidOperationException("Thunderbird hat kein Profil angelegt.");
         }
 
