@@ -56,7 +56,7 @@ namespace EvlaRio.ThunderbirdSetup
             _list.Height = Math.Min(280, Math.Max(80, start.Mailboxes.Count * 22 + 6));
             // ItemCheck fires before CheckedItems is updated, so reading it here would see the old
             // state; BeginInvoke runs the refill after the change has landed.
-            _list.ItemCheck += (s, e) => BeginInvoke(new Action(FillAddinMailboxes));   // the checks change during the event
+            _list.ItemCheck += (s, e) => BeginInvoke(new Action(FillAddinMailboxes));
 
             LinkLabel all = new LinkLabel
             {
