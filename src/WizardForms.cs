@@ -335,13 +335,12 @@ namespace EvlaRio.ThunderbirdSetup
                     AutoSize = true, Margin = new Padding(0, 6, 8, 6), ForeColor = Look.Ink
                 });
                 Button copy = Look.Plain("Kennwort kopieren");
-                string password = account.Password;
                 copy.Click += (s, e) =>
                 {
                     // Clipboard.SetText throws on an empty string or when another process holds
                     // the clipboard; the button then shows the failure instead of crashing the
                     // form.
-                    try { Clipboard.SetText(password); copy.Text = "Kopiert"; }
+                    try { Clipboard.SetText(account.Password); copy.Text = "Kopiert"; }
                     catch (Exception) { copy.Text = "Nicht möglich"; }
                 };
                 _rows.Controls.Add(copy);
